@@ -10,8 +10,8 @@ namespace Melmedex.Artemis.Mesh.Pam.Mapdl.Composition
     {
         public static IServiceCollection AddMapdlMeshModule(this IServiceCollection services)
         {
-            services.AddScoped<IOperationHandler<Data.GeneratePhysicsAwareMeshControlsOperation>,
-                Handlers.GeneratePamControlsHandler>();
+            services.AddScoped<IOperationHandler<Data::GeneratePhysicsAwareMeshControlsOperation>,
+                Handlers::GeneratePamControlsHandler>();
 
             return services;
         }
