@@ -129,7 +129,7 @@ namespace Melmedex.Artemis.Data.Contracts.State.Operations.Intermediate
     public class PhysicsAwareMeshingStep
     {
         public GeneratedMeshControlIntent GeneratedControlIntent { get; set; }
-        public List<MeshingControlDto> GeneratedControls { get; set; } = new();
+        public List<MeshingControlDto> GeneratedControls { get; set; }
         public AimGlobalFidelitySettingDto GlobalSettings { get; set; }
         public GlobalModelingOptions ModelingOptions { get; set; }
     }
