@@ -69,9 +69,9 @@ public class GeneratePamControlsHandler : GeneratePamMeshControls
             // The Artemis architecture for the PAM API has no concept of step 1 vs step 2. We recognize this by using the LatestMesh as a signal. Artemis should provide us the baseline mesh whenever step 2 is called
             if (Context.LatestMesh == null)
             {
-                var intialControlStep = InitialMeshControlGeneration();
+                var initialControlStep = InitialMeshControlGeneration();
                 var result = new GeneratePhysicsAwareMeshControlsOperationOutput
-                    { SimulationSnapshotId = Context.Simulation.SimulationId, Step = intialControlStep };
+                    { SimulationSnapshotId = Context.Simulation.SimulationId, Step = initialControlStep };
                 return Task.FromResult(result);
             }
 
@@ -377,7 +377,7 @@ public class GeneratePamControlsHandler : GeneratePamMeshControls
                 : edgeList1.Count > 0 ? 1 : 0;
 
             double sizeFeature1 = 0;
-            double minsize1 = 0;
+            double minSize1 = 0;
 
             if (topoDimensions1 > 0)
             {
@@ -391,19 +391,19 @@ public class GeneratePamControlsHandler : GeneratePamMeshControls
                     _ => Math.Sqrt(sizeFeature1)
                 };
 
-                minsize1 = areaOrLengthTopology1 / 4;
-                minsize1 = topoDimensions1 switch
+                minSize1 = areaOrLengthTopology1 / 4;
+                minSize1 = topoDimensions1 switch
                 {
-                    1 => minsize1,
-                    _ => Math.Sqrt(minsize1)
+                    1 => minSize1,
+                    _ => Math.Sqrt(minSize1)
                 };
             }
 
-            var pinchedFeatureDisplay2 = Context.Geometry.GetTopologyLocationView(locationDto2,
+            var pinchedFeature2 = Context.Geometry.GetTopologyLocationView(locationDto2,
                 Context.FullLocationScope);
 
-            var topologyList2 = pinchedFeatureDisplay2.OfType<IFaceView>().ToList();
-            var edgeList2 = pinchedFeatureDisplay2.OfType<IEdgeView>().ToList();
+            var topologyList2 = pinchedFeature2.OfType<IFaceView>().ToList();
+            var edgeList2 = pinchedFeature2.OfType<IEdgeView>().ToList();
 
             var topoDimensions2 = topologyList2.Count > 0 ? 2
                 : edgeList2.Count > 0 ? 1 : 0;
@@ -414,7 +414,7 @@ public class GeneratePamControlsHandler : GeneratePamMeshControls
             if (topoDimensions2 > 0)
             {
                 double areaOrLengthTopology2 = topologyList2.Count > 0 ? GetAreaFaces(mesh, topologyList2) : GetLengthEdges(mesh, edgeList2);
-                var elementsOnLocation2 = GetNumberOfElementsOnLocation(mesh, pinchedFeatureDisplay2);
+                var elementsOnLocation2 = GetNumberOfElementsOnLocation(mesh, pinchedFeature2);
 
                 sizeFeature2 = areaOrLengthTopology2 / elementsOnLocation2;
                 sizeFeature2 = topoDimensions2 switch
@@ -455,7 +455,7 @@ public class GeneratePamControlsHandler : GeneratePamMeshControls
 
             if (sizeFeature1 < sizeFeature2)
             {
-                sizeFeature2 = sizeFeature2 > minsize1 ? minsize1 : sizeFeature2;
+                sizeFeature2 = sizeFeature2 > minSize1 ? minSize1 : sizeFeature2;
             }
             else
             {
@@ -467,11 +467,11 @@ public class GeneratePamControlsHandler : GeneratePamMeshControls
             var topologyViews2 =
                 Context.Geometry.GetTopologyLocationView(locationDto2, Context.FullLocationScope);
 
-            foreach (var existingMeshControls in Context.MeshWorkspace.Definitions.Values
+            foreach (var existingMeshControl in Context.MeshWorkspace.Definitions.Values
                          .Select(x => x.BaseDefinition).OfType<FidelityRefinement>())
             {
                 var pinchedFeature =
-                    Context.Geometry.GetTopologyLocationView(existingMeshControls.Location, Context.FullLocationScope);
+                    Context.Geometry.GetTopologyLocationView(existingMeshControl.Location, Context.FullLocationScope);
 
                 // Remove all existing sizing targets from Artemis on our contacted mapping. We do not want conflicting sizing controls on targets. Local sizing overrides part sizing.
                 topologyViews1.ExceptWith(pinchedFeature);
