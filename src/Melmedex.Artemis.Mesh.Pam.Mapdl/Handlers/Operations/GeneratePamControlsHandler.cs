@@ -317,9 +317,7 @@ public class GeneratePamControlsHandler : GeneratePamMeshControls
                 var averageLength = totalLength / amountOfEdges;
                 var sizingRatio = BeamSizingRatios[Context.MeshWorkspace!.Fidelity];
 
-                var listEdge = smartList;
-
-                CompareAndAddToCollection(listEdge, new FidelityRefinement
+                CompareAndAddToCollection(smartList, new FidelityRefinement
                 {
                     Location = list.ToDto(),
                     Detail = new ValueAndUnit { Value = averageLength * sizingRatio, Unit = unit },
@@ -433,8 +431,7 @@ public class GeneratePamControlsHandler : GeneratePamMeshControls
 
             if (topoDimensions2 == 0)
             {
-                var refinement = smartList;
-                CompareAndAddToCollection(refinement, new FidelityRefinement
+                CompareAndAddToCollection(smartList, new FidelityRefinement
                 {
                     Location = locationDto1,
                     Detail = new ValueAndUnit { Value = sizeFeature1, Unit = unit },
@@ -444,8 +441,7 @@ public class GeneratePamControlsHandler : GeneratePamMeshControls
 
             if (topoDimensions1 == 0)
             {
-                var refinement = smartList;
-                CompareAndAddToCollection(refinement, new FidelityRefinement
+                CompareAndAddToCollection(smartList, new FidelityRefinement
                 {
                     Location = locationDto2,
                     Detail = new ValueAndUnit { Value = sizeFeature2, Unit = unit },
@@ -481,8 +477,7 @@ public class GeneratePamControlsHandler : GeneratePamMeshControls
             // Place the same sizing refinement onto the rest of the targets
             if (topologyViews1.Count > 0)
             {
-                var refinement = smartList;
-                CompareAndAddToCollection(refinement, new FidelityRefinement
+                CompareAndAddToCollection(smartList, new FidelityRefinement
                 {
                     Location = topologyViews1.ToDto(),
                     Detail = new ValueAndUnit { Value = sizeFeature1, Unit = unit },
@@ -491,8 +486,7 @@ public class GeneratePamControlsHandler : GeneratePamMeshControls
 
             if (topologyViews2.Count > 0)
             {
-                var refinement = smartList;
-                CompareAndAddToCollection(refinement, new FidelityRefinement
+                CompareAndAddToCollection(smartList, new FidelityRefinement
                 {
                     Location = topologyViews2.ToDto(),
                     Detail = new ValueAndUnit { Value = sizeFeature2, Unit = unit },
@@ -567,8 +561,7 @@ public class GeneratePamControlsHandler : GeneratePamMeshControls
                     }
                 }
             };
-            var globalFidelity = new AimGlobalFidelitySettingDto { SizeFunctionMethod = sizeFunction };
-            return globalFidelity;
+            return new AimGlobalFidelitySettingDto { SizeFunctionMethod = sizeFunction };
         }
 
         private ulong GetNumberOfElementsOnLocation(IMeshView mesh, IEnumerable<ITopologyView> location)
